@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -166,5 +167,28 @@ namespace SfCheck
                 CopyStatus.Text = "The clipboard is busy. Press Copy report again.";
             }
         }
+    }
+
+    /// <summary>One card. FixMessage is set after the rerun, so it tells the binding.</summary>
+    public sealed class CardViewModel : INotifyPropertyChanged
+    {
+        private string fixMessage = "";
+
+        public CardViewModel(CheckResult result) { Result = result; }
+
+        public CheckResult Result { get; }
+        public string Id => Result.Id;
+
+        public string FixMessage
+        {
+            get => fixMessage;
+            set
+            {
+                fixMessage = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FixMessage)));
+            }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
     }
 }

@@ -66,6 +66,31 @@ namespace SfCheck
         }
     }
 
+    public static class Json
+    {
+        /// <summary>A JSON string literal, quotes included.</summary>
+        public static string Quote(string s)
+        {
+            var sb = new StringBuilder("\"");
+            foreach (char c in s)
+            {
+                switch (c)
+                {
+                    case '"': sb.Append("\\\""); break;
+                    case '\\': sb.Append("\\\\"); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '\t': sb.Append("\\t"); break;
+                    default:
+                        if (c < 0x20) { sb.Append("\\u").Append(((int)c).ToString("x4")); }
+                        else { sb.Append(c); }
+                        break;
+                }
+            }
+            return sb.Append('"').ToString();
+        }
+    }
+
     public sealed class PageRunResult
     {
         public RunOutcome Outcome { get; set; }
@@ -163,7 +188,7 @@ namespace SfCheck
                 HttpsOutcome r = http.Send("POST", url, PageUpload.Body(s, env), Timeout);
                 // Only a 2xx reply from a ready connection counts as delivered. Any exception is
                 // treated as a miss.
-                return r.Kind == HttpsKind.Ready && r.Status >= 200 && r.Status < 300;
+                return r.Kind == HttpsKind.Ok && r.Status >= 200 && r.Status < 300;
             }
             catch (Exception) { return false; }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -119,6 +120,30 @@ namespace SfCheck
         public List<string> Fixes { get; set; } = new List<string>();
     }
 
+    /// <summary>What the report says of this PC, and the names that Sanitize scrubs from it.</summary>
+    public sealed class ReportEnv
+    {
+        public string Version { get; set; } = "";
+        public string Os { get; set; } = "";
+        public string LocalAppData { get; set; } = "";
+        public string UserProfile { get; set; } = "";
+        public string MachineName { get; set; } = "";
+        public string UserName { get; set; } = "";
+
+        public static ReportEnv Current()
+        {
+            return new ReportEnv
+            {
+                Version = typeof(ReportEnv).Assembly.GetName().Version.ToString(3),
+                Os = RuntimeInformation.OSDescription,
+                LocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                UserProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+                MachineName = Environment.MachineName,
+                UserName = Environment.UserName
+            };
+        }
+    }
+
     public static class Server
     {
         public const string Host = "sf.gameserver.example";
@@ -127,6 +152,11 @@ namespace SfCheck
 
         public const string ApiUrl = "https://" + Host + ":7777/api/v1";
         public const string StatusUrl = "https://" + Host + "/status.json";
+
+        // The game keeps its files under LocalAppData; its executables' names start with ExePrefix.
+        public const string LogsFolder = @"FactoryGame\Saved\Logs";
+        public const string ServerManagerFolder = @"FactoryGame\Saved\SaveGames\ServerManager";
+        public const string ExePrefix = "FactoryGame";
     }
 
     public enum LogEventKind

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SfCheck
 {
@@ -39,5 +40,47 @@ namespace SfCheck
                 Results = results, Context = ctx, Headline = Diagnosis.Headline(results, ctx.Status)
             };
         }
+    }
+
+    /// <summary>What the runner makes of single checks and of the whole run.</summary>
+    public static class Diagnosis
+    {
+        /// <summary>A check that throws still gives its card, saying why it could not check.</summary>
+        public static CheckResult RunOne(ICheck check, CheckContext ctx)
+        {
+            try { return check.Run(ctx); }
+            catch (Exception ex)
+            {
+                return new CheckResult(check.Id, check.Title, CheckState.CouldNotCheck,
+                    "This could not be checked: " + ex.Message);
+            }
+        }
+
+        /// <summary>The one sentence over the cards. The first rule that holds wins.</summary>
+        public static string Headline(IReadOnlyList<CheckResult> results, ServerStatus status)
+        {
+            // CheckState is not a severity order, so each state is tested by name.
+            if (status == ServerStatus.Offline)
+            {
+                return "The server itself is down right now. Nothing on this PC needs changing.";
+            }
+            int problems = results.Count(r => r.State == CheckState.Problem);
+            if (problems > 0)
+            {
+                return "Found " + Count(problems, "problem") + " that can stop the game joining the server.";
+            }
+            int warnings = results.Count(r => r.State == CheckState.Warning);
+            if (warnings > 0)
+            {
+                return "No clear problem, but " + Count(warnings, "thing") + " may get in the way.";
+            }
+            if (results.Any(r => r.State == CheckState.CouldNotCheck))
+            {
+                return "No problem found, but some checks could not run.";
+            }
+            return "Everything checked looks fine.";
+        }
+
+        private static string Count(int n, string word) => n + " " + word + (n == 1 ? "" : "s");
     }
 }
