@@ -7,6 +7,16 @@ using System.Text.RegularExpressions;
 
 namespace SfCheck
 {
+    /// <summary>What several cards tell the player to do.</summary>
+    internal static class Advice
+    {
+        public static readonly string AddByName = "In the game's Server Manager, add " + Server.Host + ", port " + Server.Port + ".";
+        public const string Blocked = "See the firewall, security software and VPN cards.";
+        public const string Tls = "A wrong clock or security software that scans HTTPS are the usual causes.";
+
+        public static string Failure(HttpsOutcome o) => o.Kind == HttpsKind.Ok ? "HTTP " + o.Status : o.Kind + ": " + o.Detail;
+    }
+
     /// <summary>Is the server in the game's Server Manager, and under its name rather than its IP?</summary>
     public sealed class ServerManagerCheck : ICheck
     {
@@ -33,18 +43,16 @@ namespace SfCheck
             }
             if (host)
             {
-                return new CheckResult(Id, Title, CheckState.Ok,
-                    "The server is in the game's Server Manager under its name.");
+                return new CheckResult(Id, Title, CheckState.Ok, "The server is in the game's Server Manager by name.");
             }
             if (relay)
             {
                 return new CheckResult(Id, Title, CheckState.Problem,
-                    "The server was added to the Server Manager by its IP address, which the server's certificate cannot match.",
-                    "In the Server Manager, remove it and add it again as " + Server.Host + ", port " + Server.Port + ".");
+                    "The server was added to the Server Manager by its IP address, which its certificate cannot match.",
+                    "Remove it, then: " + Advice.AddByName);
             }
-            return new CheckResult(Id, Title, CheckState.Warning,
-                "The server is not in the game's Server Manager.",
-                "In the game's Server Manager, add " + Server.Host + ", port " + Server.Port + ".");
+            return new CheckResult(Id, Title, CheckState.Warning, "The server is not in the game's Server Manager.",
+                Advice.AddByName);
         }
 
         private static bool Holds(string raw, string text)
@@ -142,9 +150,8 @@ namespace SfCheck
                 return new CheckResult(Id, Title, CheckState.Problem, "The server reports that it is down.",
                     "Nothing to do on this PC but wait until the server is back.");
             }
-            string what = o.Kind == HttpsKind.Ok ? "HTTP " + o.Status : o.Kind + ": " + o.Detail;
             return new CheckResult(Id, Title, CheckState.CouldNotCheck,
-                "The server's status page did not say whether it is online (" + what + ").");
+                "The server's status page did not say whether it is online (" + Advice.Failure(o) + ").");
         }
     }
 
@@ -179,7 +186,7 @@ namespace SfCheck
             }
             return new CheckResult(Id, Title, CheckState.Problem,
                 "The server did not answer the game's query: UDP " + Server.Port + " is blocked on the way.",
-                "See the firewall, security software and VPN cards: the game must be able to send on UDP " + Server.Port + ".");
+                Advice.Blocked);
         }
     }
 
@@ -200,20 +207,17 @@ namespace SfCheck
                 case HttpsKind.TlsFailed:
                     return new CheckResult(Id, Title, CheckState.Problem,
                         "The secure connection to the server failed: " + o.Detail,
-                        "A wrong clock or security software that scans HTTPS are the usual causes: see those cards.");
+                        Advice.Tls);
                 case HttpsKind.Refused:
                 case HttpsKind.TimedOut:
                     return new CheckResult(Id, Title, CheckState.Problem,
-                        "TCP " + Server.Port + " to the server does not get through (" + o.Kind + ").",
-                        "See the firewall, security software and VPN cards: the game must be able to connect on TCP " + Server.Port + ".");
+                        "TCP " + Server.Port + " to the server does not get through (" + o.Kind + ").", Advice.Blocked);
                 case HttpsKind.NameNotResolved:
-                    return new CheckResult(Id, Title, CheckState.Problem,
-                        "The server's API could not be reached because its name was not found.",
+                    return new CheckResult(Id, Title, CheckState.Problem, "The server's name was not found.",
                         "See the name lookup card.");
                 default:
-                    string what = o.Kind == HttpsKind.Ok ? "HTTP " + o.Status : o.Kind + ": " + o.Detail;
                     return new CheckResult(Id, Title, CheckState.CouldNotCheck,
-                        "The server's API gave no usable answer (" + what + ").");
+                        "The server's API gave no usable answer (" + Advice.Failure(o) + ").");
             }
         }
     }
@@ -279,28 +283,18 @@ namespace SfCheck
 
             TimeSpan age = ctx.Probes.Clock.UtcNow.UtcDateTime - files.LastWriteUtc(newest);
             string old = age > TimeSpan.FromDays(1) ? " The newest log is " + (int)age.TotalDays + " days old." : "";
+            CheckResult problem(string what, string howToFix) =>
+                new CheckResult(Id, Title, CheckState.Problem, "The game log shows " + what + "." + old, howToFix);
             switch (last)
             {
-                case null:
-                    return new CheckResult(Id, Title, CheckState.Ok, "The game log shows no connection trouble." + old);
-                case LogEventKind.ApiUp:
-                    return new CheckResult(Id, Title, CheckState.Ok, "The game log shows the server's API answering." + old);
+                case null: return new CheckResult(Id, Title, CheckState.Ok, "The game log shows no connection trouble." + old);
+                case LogEventKind.ApiUp: return new CheckResult(Id, Title, CheckState.Ok, "The game log shows the server's API answering." + old);
                 case LogEventKind.IpNameMismatch:
-                    return new CheckResult(Id, Title, CheckState.Problem,
-                        "The game log shows a certificate error for an IP address: the server was joined by IP address." + old,
-                        "In the Server Manager, remove the server and add it again as " + Server.Host + ", port " + Server.Port + ".");
-                case LogEventKind.TlsFailed:
-                    return new CheckResult(Id, Title, CheckState.Problem,
-                        "The game log shows the secure connection to the server failing." + old,
-                        "A wrong clock or security software that scans HTTPS are the usual causes: see those cards.");
-                case LogEventKind.Refused:
-                    return new CheckResult(Id, Title, CheckState.Problem,
-                        "The game log shows the connection to the server being refused." + old,
-                        "See the firewall, security software and VPN cards.");
-                default:
-                    return new CheckResult(Id, Title, CheckState.Problem,
-                        "The game log shows the connection to the server timing out." + old,
-                        "See the firewall, security software and VPN cards.");
+                    return problem("a certificate error for an IP address: the server was joined by IP address",
+                        "Remove the server, then: " + Advice.AddByName);
+                case LogEventKind.TlsFailed: return problem("the secure connection to the server failing", Advice.Tls);
+                case LogEventKind.Refused: return problem("the connection to the server being refused", Advice.Blocked);
+                default: return problem("the connection to the server timing out", Advice.Blocked);
             }
         }
 

@@ -19,30 +19,33 @@ namespace SfCheck.Tests
 
         public readonly Dictionary<string, byte[]> FileBytes = new Dictionary<string, byte[]>();
         public readonly Dictionary<string, DateTime> Written = new Dictionary<string, DateTime>();
-        public List<string> Addresses = new List<string> { Server.RelayIp };
-        /// <summary>Answers by method and URL; every request is kept in Sent.</summary>
-        public Func<string, string, HttpsOutcome> Http;
+        public readonly List<string> Addresses = new List<string> { Server.RelayIp };
+        /// <summary>Answers by URL, Healthy unless a test says otherwise; Sent keeps every request.</summary>
+        public Func<string, HttpsOutcome> Http;
         public readonly List<(string Url, string Body)> Sent = new List<(string, string)>();
         public bool QueryAnswers = true;
         public List<FirewallRule> FirewallRules = new List<FirewallRule>();
         public readonly List<FirewallRule> Disabled = new List<FirewallRule>();
-        public bool OutboundBlocked;
         public List<string> AntivirusNames = new List<string> { "Windows Defender" };
         public List<string> Adapters = new List<string> { "Intel(R) Ethernet Connection I219-V" };
         public List<string> ProcessNames = new List<string> { "explorer", "FactoryGame-Win64-Shipping" };
         public ProxyInfo ProxySettings = new ProxyInfo();
         public DateTimeOffset Now { get; set; } = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
+        public DateTimeOffset ServerTime;
 
         public FakePc()
         {
-            Http = (method, url) => new HttpsOutcome
-            {
-                Kind = HttpsKind.Ok, Status = 200, ServerDate = Now,
-                Body = url == Server.StatusUrl ? "{\"online\": true, \"players\": 3}" : "{}"
-            };
+            Http = Healthy;
+            ServerTime = Now;
             AddFile(Path.Combine(ManagerDir, "ServerManager.sav"), Encoding.ASCII.GetBytes("\0\0" + Server.Host + "\0"));
             AddLog("FactoryGame.log", Now.UtcDateTime, "LogServer: HealthCheck response: healthy");
         }
+
+        public HttpsOutcome Healthy(string url) => new HttpsOutcome
+        {
+            Kind = HttpsKind.Ok, Status = 200, ServerDate = ServerTime,
+            Body = url == Server.StatusUrl ? "{\"online\": true, \"players\": 3}" : "{}"
+        };
 
         public ProbeSet Probes() => new ProbeSet
         {
@@ -69,13 +72,12 @@ namespace SfCheck.Tests
             FileBytes.Keys.Where(k => Path.GetDirectoryName(k) == directory && k.EndsWith(pattern.TrimStart('*'))).ToList();
         public DateTime LastWriteUtc(string path) => Written[path];
 
-        /// <summary>Null Addresses: the lookup fails, as Dns does, by throwing.</summary>
-        public IReadOnlyList<string> Resolve(string host) => Addresses ?? throw new System.Net.Sockets.SocketException(11001);
+        public IReadOnlyList<string> Resolve(string host) => Addresses;
 
         public HttpsOutcome Send(string method, string url, string jsonBody, TimeSpan timeout)
         {
             Sent.Add((url, jsonBody));
-            return Http(method, url);
+            return Http(url);
         }
 
         public byte[] Exchange(string host, int port, byte[] request, int tries, TimeSpan wait)
@@ -87,7 +89,7 @@ namespace SfCheck.Tests
         }
 
         public IReadOnlyList<FirewallRule> Rules() => FirewallRules;
-        public bool OutboundBlockedByDefault() => OutboundBlocked;
+        public bool OutboundBlockedByDefault() => false;
         public void Disable(FirewallRule rule) { Disabled.Add(rule); rule.Enabled = false; }
 
         public IReadOnlyList<string> Antivirus() => AntivirusNames;

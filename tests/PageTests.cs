@@ -63,24 +63,13 @@ namespace SfCheck.Tests
         private static PageRunResult RunWithPageAnswers(FakePc pc, params bool[] script)
         {
             var answers = new Queue<bool>(script);
-            Func<string, string, HttpsOutcome> healthy = pc.Http;
-            pc.Http = (m, url) => url != PageUpload.Url(Code) ? healthy(m, url)
-                : answers.Count == 0 || answers.Dequeue() ? healthy(m, url) : new HttpsOutcome { Kind = HttpsKind.TimedOut };
+            pc.Http = url => url != PageUpload.Url(Code) || answers.Count == 0 || answers.Dequeue()
+                ? pc.Healthy(url) : new HttpsOutcome { Kind = HttpsKind.TimedOut };
             return new PageRun(pc, Env, () => pc.Now).Execute(pc.Probes(), Code, new string[0], new string[0]);
         }
 
         [Fact]
-        public void MissedFirstUploadStopsProgressUploadsButTheChecksRun()
-        {
-            var pc = new FakePc();
-            PageRunResult result = RunWithPageAnswers(pc, false);
-            Assert.True(result.UploadFailed);
-            Assert.Equal(1, result.Attempts);
-            Assert.Equal(12, result.Outcome.Results.Count);
-        }
-
-        [Fact]
-        public void OneMissIsForgivenTwoInARowStopAndAMissedFinalIsResentRenumbered()
+        public void UploadsStopAfterAFirstMissOrTwoInARowAndAMissedFinalIsResent()
         {
             var pc = new FakePc();
             bool[] script = new[] { true, false }.Concat(Enumerable.Repeat(true, 11)).Concat(new[] { false }).ToArray();
@@ -95,10 +84,15 @@ namespace SfCheck.Tests
             result = RunWithPageAnswers(pc, true, false, false);
             Assert.True(result.UploadFailed);
             Assert.Equal(3, Posts(pc).Count);
+
+            // A miss of the first upload alone stops the progress uploads; the checks still run.
+            pc = new FakePc();
+            result = RunWithPageAnswers(pc, false);
+            Assert.Equal((true, 1, 12), (result.UploadFailed, result.Attempts, result.Outcome.Results.Count));
         }
 
         [Fact]
-        public void CommandLinesThatAStartMeans()
+        public void WhatACommandLineMeans()
         {
             StartRequest run = StartMode.Parse(new[] { "SFCHECK://run/" + Code + "/" }, "/x/SfCheck.exe", TimeSpan.FromDays(9));
             Assert.Equal((StartKind.PageRun, Code, "sfcheck"), (run.Kind, run.Code, run.Scheme));
@@ -106,11 +100,8 @@ namespace SfCheck.Tests
             Assert.Equal((StartKind.PageFix, FixKind.Hosts, "sfcheck-test"), (fix.Kind, fix.Fix, fix.Scheme));
             StartRequest file = StartMode.Parse(new string[0], "/home/sam/Downloads/SfCheck-" + Code + " (1).exe", TimeSpan.FromMinutes(2));
             Assert.Equal((StartKind.PageRun, Code), (file.Kind, file.Code));
-        }
 
-        [Fact]
-        public void CommandLinesThatOpenOnlyTheWindow()
-        {
+            // An old download, a bad code or an unknown scheme opens only the window.
             Assert.Equal(StartKind.Window, StartMode.Parse(new string[0], "/dl/SfCheck-" + Code + ".exe", TimeSpan.FromMinutes(20)).Kind);
             Assert.Equal(StartKind.Window, StartMode.Parse(new[] { "sfcheck://run/short" }, "/x/SfCheck.exe", TimeSpan.Zero).Kind);
             Assert.Equal(StartKind.Window, StartMode.Parse(new[] { "--uninstall", "other" }, "/x/SfCheck.exe", TimeSpan.Zero).Kind);
