@@ -21,6 +21,7 @@ namespace SfCheck.Tests
             Assert.Equal("Everything checked looks fine.", run.Headline);
         }
 
+        private static readonly HttpsOutcome NoDate = new HttpsOutcome { Kind = HttpsKind.Ok, Status = 200 };
         private static readonly HttpsOutcome TlsFailed =
             new HttpsOutcome { Kind = HttpsKind.TlsFailed, Detail = "The remote certificate is invalid." };
 
@@ -37,7 +38,9 @@ namespace SfCheck.Tests
             { "query", pc => pc.QueryAnswers = false, CheckState.Problem, FixKind.None, "UDP 7777 is blocked" },
             { "api", pc => pc.Http = url => url == Server.ApiUrl ? TlsFailed : pc.Healthy(url),
                 CheckState.Problem, FixKind.None, "failed: The remote certificate is invalid." },
-            { "clock", pc => pc.ServerTime = pc.Now.AddMinutes(-10), CheckState.Problem, FixKind.None, "10 minutes ahead" },
+            // The API's reply has no Date here, so the status page's serves.
+            { "clock", pc => { pc.ServerTime = pc.Now.AddMinutes(-10); pc.Http = url => url == Server.ApiUrl ? NoDate : pc.Healthy(url); },
+                CheckState.Problem, FixKind.None, "10 minutes ahead" },
             { "security-software", pc => pc.AntivirusNames.Add("Norton 360"), CheckState.Warning, FixKind.None, ": Norton 360." },
             { "vpn", pc => pc.Adapters.Add("WireGuard Tunnel"), CheckState.Warning, FixKind.None, ": WireGuard Tunnel." },
             { "proxy", pc => pc.ProxySettings = new ProxyInfo { Enabled = true, Server = "proxy.corp.example:8080" },
