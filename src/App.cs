@@ -25,15 +25,16 @@ namespace SfCheck
             }
 
             var app = new Application();
-            var window = new MainWindow(Machine.Probes, kind => Fixes.Apply(kind, Machine.Probes(), new WindowsFirewall()));
+            Func<FixKind, FixOutcome> fix = kind => Fixes.Apply(kind, Machine.Probes(), new WindowsFirewall());
+            var window = new MainWindow(Machine.Probes, fix);
             if (req.Kind == StartKind.PageRun || req.Kind == StartKind.PageFix)
             {
-                window.Loaded += (sender, e) => Task.Run(() => PageSequence(window, req, exe));
+                window.Loaded += (sender, e) => Task.Run(() => PageSequence(window, req, exe, fix));
             }
             app.Run(window);
         }
 
-        private static void PageSequence(MainWindow window, StartRequest req, string exe)
+        private static void PageSequence(MainWindow window, StartRequest req, string exe, Func<FixKind, FixOutcome> fix)
         {
             var deadline = new Timer(_ => Environment.Exit(1), null, Deadline, Timeout.InfiniteTimeSpan);
             PageRunResult result = null;
@@ -43,7 +44,7 @@ namespace SfCheck
                 result = PageStart.Work(req,
                     notes => Setup.Install(new UserRegistry(), new InstallFiles(), exe,
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), req.Scheme),
-                    kind => Fixes.Apply(kind, Machine.Probes(), new WindowsFirewall()).Message,
+                    kind => fix(kind).Message,
                     () => deadline.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan),
                     () => deadline.Change(Deadline, Timeout.InfiniteTimeSpan),
                     (fixes, notes) => new PageRun(new HttpsProbe(), ReportEnv.Current(), () => DateTimeOffset.Now)
