@@ -52,7 +52,7 @@ namespace SfCheck
         /// Callers get a list to read; changes go only through IFirewallWriter.
         /// </summary>
         IReadOnlyList<FirewallRule> Rules();
-        /// <summary>True if any profile blocks outbound by default (SPEC §5.2).</summary>
+        /// <summary>True if any profile blocks outbound by default.</summary>
         bool OutboundBlockedByDefault();
     }
 

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace SfCheck
 {
     /// <summary>
-    /// SPEC §10 / §13.6 - the plain text of the report. The header line is exactly
+    /// The plain text of the report. The header line is exactly
     /// "SfCheck {version} - {local yyyy-MM-dd HH:mm} (UTC{+/-}HH:MM)".
     /// </summary>
     public static class Report
@@ -77,7 +77,7 @@ namespace SfCheck
             }
         }
 
-        /// <summary>SPEC §10 - never names the PC, the user or a private address.</summary>
+        /// <summary>Never names the PC, the user or a private address.</summary>
         public static string Sanitize(string text, ReportEnv env)
         {
             // Paths are replaced before names, so a user name inside a profile path becomes
@@ -163,7 +163,7 @@ namespace SfCheck
     {
         ApiUp,
         TlsFailed,
-        /// <summary>SPEC §13.7 - a certificate error caused by an IP literal, so not "wrong certificate".</summary>
+        /// <summary>A certificate error caused by an IP literal, so not "wrong certificate".</summary>
         IpNameMismatch,
         Refused,
         TimedOut

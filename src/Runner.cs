@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace SfCheck
 {
-    /// <summary>SPEC §3 - the fixed catalogue, in catalogue order. Registering a thirteenth check is a
-    /// change to SPEC §3 with new test cases, not a release step.</summary>
+    /// <summary>The fixed catalogue, in catalogue order. Registering a thirteenth check is a change to
+    /// the catalogue with new test cases, not a release step.</summary>
     public static class Runner
     {
         public static IReadOnlyList<ICheck> AllChecks()

@@ -18,7 +18,7 @@ namespace SfCheck
     }
 
     /// <summary>
-    /// Decides what a command line means and nothing else. SPEC §7, SPEC §9.
+    /// Decides what a command line means and nothing else.
     /// </summary>
     public static class StartMode
     {
@@ -38,7 +38,7 @@ namespace SfCheck
             @"^SfCheck-([A-Za-z0-9_-]{22})( \(\d+\))?\.exe$",
             RegexOptions.IgnoreCase);
 
-        /// <summary>SPEC §7.3 - comfortably longer than a slow download, short enough that a copy of
+        /// <summary>Comfortably longer than a slow download, short enough that a copy of
         /// the exe left in a folder since last week does not run common diagnostics unasked.</summary>
         public static readonly TimeSpan FreshDownload = TimeSpan.FromMinutes(15);
 
@@ -53,7 +53,7 @@ namespace SfCheck
 
             if (args.Length == 0)
             {
-                // A downloaded file double-clicked (SPEC 7.3). The code comes from the file name,
+                // A downloaded file double-clicked. The code comes from the file name,
                 // and only a file that just arrived is trusted to run on its own.
                 Match m = FileRx.Match(Path.GetFileName(exePath));
                 // A renamed or old file does not fail; it opens the window.
