@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,10 +20,9 @@ namespace SfCheck
         /// Builds a fresh probe bundle at the start of every run, so each rerun asks the machine
         /// again instead of reusing answers.
         /// </summary>
-        private readonly System.Func<ProbeSet> probes;
-        private readonly System.Func<FixKind, FixOutcome> fix;
-        private readonly System.Collections.ObjectModel.ObservableCollection<CardViewModel> cards
-            = new System.Collections.ObjectModel.ObservableCollection<CardViewModel>();
+        private readonly Func<ProbeSet> probes;
+        private readonly Func<FixKind, FixOutcome> fix;
+        private readonly ObservableCollection<CardViewModel> cards = new ObservableCollection<CardViewModel>();
         /// <summary>
         /// Messages from fixes applied in this window. They are kept across reruns and appended to
         /// every later run's outcome, so a copied report lists what was already tried.
@@ -31,7 +32,7 @@ namespace SfCheck
         private RunOutcome last;
         private bool busy;
 
-        public MainWindow(System.Func<ProbeSet> probes, System.Func<FixKind, FixOutcome> fix)
+        public MainWindow(Func<ProbeSet> probes, Func<FixKind, FixOutcome> fix)
         {
             this.probes = probes;
             this.fix = fix;
@@ -67,7 +68,7 @@ namespace SfCheck
             PageNote.Visibility = note.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void Start_Click(object sender, RoutedEventArgs e) => StartAsync();
+        private async void Start_Click(object sender, RoutedEventArgs e) => await StartAsync();
 
         public async Task StartAsync()
         {
@@ -157,10 +158,10 @@ namespace SfCheck
             if (last == null) return;
             try
             {
-                Clipboard.SetText(Report.Build(last, System.DateTimeOffset.Now, ReportEnv.Current()));
+                Clipboard.SetText(Report.Build(last, DateTimeOffset.Now, ReportEnv.Current()));
                 CopyStatus.Text = "Report copied. Paste it to Sam in Discord.";
             }
-            catch (System.Runtime.InteropServices.COMException)
+            catch (COMException)
             {
                 // Clipboard.SetText throws a COMException when another process holds the clipboard
                 // open, so the user is asked to retry instead of the app crashing.
