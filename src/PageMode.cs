@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Threading;
 
 namespace SfCheck
 {
@@ -36,7 +35,7 @@ namespace SfCheck
         {
             // Every free-text field goes through Report.Sanitize before quoting. The report field
             // below is only quoted, because Report.Build already produced it for the same env.
-            string fl(string text) => Json.Quote(Report.Sanitize(text, env));
+            string sanitized(string text) => Json.Quote(Report.Sanitize(text, env));
             var sb = new StringBuilder();
             // The JSON is written by hand, so every string value must go through Json.Quote. The v
             // field lets the page recognise this layout.
@@ -44,22 +43,22 @@ namespace SfCheck
                 .Append(",\"seq\":").Append(s.Seq)
                 .Append(",\"done\":").Append(s.Done ? "true" : "false")
                 .Append(",\"total\":").Append(s.Total)
-                .Append(",\"headline\":").Append(fl(s.Headline))
+                .Append(",\"headline\":").Append(sanitized(s.Headline))
                 .Append(",\"checks\":[");
             for (int i = 0; i < s.Checks.Count; i++)
             {
                 CheckResult c = s.Checks[i];
                 if (i > 0) sb.Append(',');
                 sb.Append("{\"id\":").Append(Json.Quote(c.Id))
-                    .Append(",\"title\":").Append(fl(c.Title))
+                    .Append(",\"title\":").Append(sanitized(c.Title))
                     .Append(",\"state\":").Append(Json.Quote(c.State.ToString()))
-                    .Append(",\"finding\":").Append(fl(c.Finding))
-                    .Append(",\"howToFix\":").Append(fl(c.HowToFix))
+                    .Append(",\"finding\":").Append(sanitized(c.Finding))
+                    .Append(",\"howToFix\":").Append(sanitized(c.HowToFix))
                     .Append(",\"fix\":").Append(Json.Quote(c.Fix.ToString()))
                     .Append('}');
             }
-            sb.Append("],\"fixes\":[").Append(string.Join(",", s.Fixes.Select(fl))).Append(']');
-            sb.Append(",\"notes\":[").Append(string.Join(",", s.Notes.Select(fl))).Append(']');
+            sb.Append("],\"fixes\":[").Append(string.Join(",", s.Fixes.Select(sanitized))).Append(']');
+            sb.Append(",\"notes\":[").Append(string.Join(",", s.Notes.Select(sanitized))).Append(']');
             sb.Append(",\"report\":").Append(Json.Quote(s.Report))
                 .Append('}');
             return sb.ToString();

@@ -55,33 +55,33 @@ namespace SfCheck
             {
                 // A downloaded file double-clicked. The code comes from the file name,
                 // and only a file that just arrived is trusted to run on its own.
-                Match m = FileRx.Match(Path.GetFileName(exePath));
+                Match file = FileRx.Match(Path.GetFileName(exePath));
                 // A renamed or old file does not fail; it opens the window.
-                if (!m.Success || fileAge >= FreshDownload) { return window; }
-                return new StartRequest { Kind = StartKind.PageRun, Code = m.Groups[1].Value };
+                if (!file.Success || fileAge >= FreshDownload) { return window; }
+                return new StartRequest { Kind = StartKind.PageRun, Code = file.Groups[1].Value };
             }
 
             if (args[0] == "--uninstall")
             {
                 // A bare --uninstall means the production scheme. An unknown scheme or extra
                 // arguments fall back to the window.
-                string from = args.Length == 2 ? args[1] : Scheme;
-                if (args.Length > 2 || (from != Scheme && from != TestScheme)) { return window; }
-                return new StartRequest { Kind = StartKind.Uninstall, Scheme = from };
+                string scheme = args.Length == 2 ? args[1] : Scheme;
+                if (args.Length > 2 || (scheme != Scheme && scheme != TestScheme)) { return window; }
+                return new StartRequest { Kind = StartKind.Uninstall, Scheme = scheme };
             }
 
             // Every other multi-argument line opens the window.
             if (args.Length != 1) { return window; }
 
-            Match m2 = UrlRx.Match(args[0]);
+            Match link = UrlRx.Match(args[0]);
             // Group 4 accepts any length here, and IsCode enforces the 22-character form. One
             // trailing slash is accepted.
-            if (!m2.Success || !IsCode(m2.Groups[4].Value)) { return window; }
+            if (!link.Success || !IsCode(link.Groups[4].Value)) { return window; }
 
             // The scheme is lowercased because the match ignores case. The code is kept as typed
             // because its case is significant.
-            var req = new StartRequest { Scheme = m2.Groups[1].Value.ToLowerInvariant(), Code = m2.Groups[4].Value };
-            if (m2.Groups[2].Value.ToLowerInvariant() == "run")
+            var req = new StartRequest { Scheme = link.Groups[1].Value.ToLowerInvariant(), Code = link.Groups[4].Value };
+            if (link.Groups[2].Value.ToLowerInvariant() == "run")
             {
                 req.Kind = StartKind.PageRun;
                 return req;
@@ -89,7 +89,7 @@ namespace SfCheck
             req.Kind = StartKind.PageFix;
             // Group 3 can only be firewall or hosts on this path, because the run branch has
             // already returned.
-            req.Fix = m2.Groups[3].Value.ToLowerInvariant() == "firewall" ? FixKind.Firewall : FixKind.Hosts;
+            req.Fix = link.Groups[3].Value.ToLowerInvariant() == "firewall" ? FixKind.Firewall : FixKind.Hosts;
             return req;
         }
     }
