@@ -150,7 +150,7 @@ namespace SfCheck
         public const string RelayIp = "203.0.113.45";
         public const int Port = 7777;
 
-        public const string ApiUrl = "https://" + Host + ":7777/api/v1";
+        public static readonly string ApiUrl = "https://" + Host + ":" + Port + "/api/v1";
         public const string StatusUrl = "https://" + Host + "/status.json";
 
         // The game keeps its files under LocalAppData; its executables' names start with ExePrefix.
