@@ -24,7 +24,7 @@ namespace SfCheck
         public bool Outbound { get; set; }
         public bool Block { get; set; }
         public bool Enabled { get; set; }
-        /// <summary>Held by the probe so the exact rule that was read can be removed.</summary>
+        /// <summary>Held by the probe so the exact rule that was read can be turned off.</summary>
         public object Handle { get; set; }
     }
 

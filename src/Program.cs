@@ -99,7 +99,7 @@ namespace SfCheck
     public interface IProxyProbe
     {
         /// <summary>
-        /// Reads the game's own proxy settings.
+        /// Reads the current user's proxy settings.
         /// </summary>
         ProxyInfo Read();
     }

@@ -57,7 +57,7 @@ namespace SfCheck
 
         public List<string> LogLines { get; } = new List<string>();
         /// <summary>
-        /// Filled by a firewall check; the Handle on each rule lets the fix remove exactly those
+        /// Filled by a firewall check; the Handle on each rule lets the fix turn off exactly those
         /// rules.
         /// </summary>
         public List<FirewallRule> BlockingRules { get; } = new List<FirewallRule>();
