@@ -55,7 +55,7 @@ namespace SfCheck
             }
             catch (Exception ex)
             {
-                note = "The fix could not be made: " + ex.Message;
+                note = "The checks could not be finished: " + ex.Message;
             }
             deadline.Dispose();
             window.Dispatcher.Invoke(() =>

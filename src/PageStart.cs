@@ -26,10 +26,11 @@ namespace SfCheck
 
             if (req.Kind == StartKind.PageFix)
             {
-                // Only a PageFix request applies a fix, and the deadline is paused around it. If
-                // fix throws, resumeDeadline is not called and the exception escapes Work.
+                // Only a PageFix request applies a fix, and the deadline is paused around it. A fix
+                // that throws is listed as failed, as in the window, so the page still gets its checks.
                 pauseDeadline();
-                fixes.Add(fix(req.Fix));
+                try { fixes.Add(fix(req.Fix)); }
+                catch (Exception ex) { fixes.Add("Failed: " + ex.Message); }
                 resumeDeadline();
             }
             // The fix message is handed to the run, so it appears in every snapshot and in the

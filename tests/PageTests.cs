@@ -57,6 +57,15 @@ namespace SfCheck.Tests
             Assert.Equal(new[] { "install", "pause", "fix", "resume" }, steps);
             Assert.Contains("Changes made by Fix:\\r\\n  Turned off the firewall rules that blocked the game: Block game.", Posts(pc).Last());
             Assert.Equal(CheckState.Ok, result.Outcome.Results.Single(r => r.Id == "firewall").State);
+
+            // A fix that Windows refuses is listed as failed, and the page still gets the run.
+            pc = new FakePc();
+            steps.Clear();
+            result = PageStart.Work(req, notes => { }, kind => throw new UnauthorizedAccessException("Access is denied."),
+                () => steps.Add("pause"), () => steps.Add("resume"),
+                (fixes, notes) => new PageRun(pc, Env, () => pc.Now).Execute(pc.Probes(), req.Code, fixes, notes));
+            Assert.Equal(new[] { "pause", "resume" }, steps);
+            Assert.Contains("Changes made by Fix:\\r\\n  Failed: Access is denied.", Posts(pc).Last());
         }
 
         /// <summary>The page answers each upload from the script in turn, then with success.</summary>
