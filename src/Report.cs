@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -22,7 +23,7 @@ namespace SfCheck
             // gives "(UTC-05:30)" and zero gives "(UTC+00:00)". The colon is escaped because
             // TimeSpan custom formats need literal characters escaped.
             sb.Append("SfCheck ").Append(env.Version).Append(" - ")
-              .Append(nowLocal.ToString("yyyy-MM-dd HH:mm"))
+              .Append(nowLocal.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
               .Append(" (UTC").Append(off < TimeSpan.Zero ? "-" : "+")
               .Append(off.Duration().ToString(@"hh\:mm")).Append(")\r\n");
 
@@ -53,8 +54,8 @@ namespace SfCheck
             if (run.Context != null && run.Context.LogLines.Count > 0)
             {
                 sb.Append("\r\nGame log lines (newest last):\r\n");
-                // At most 20 log lines go into the report, however many the context holds.
-                foreach (string l in run.Context.LogLines.Take(20))
+                // At most 20 log lines go into the report, the newest ones, however many the context holds.
+                foreach (string l in run.Context.LogLines.Skip(Math.Max(0, run.Context.LogLines.Count - 20)))
                 {
                     sb.Append("  ").Append(l).Append("\r\n");
                 }

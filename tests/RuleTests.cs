@@ -48,6 +48,8 @@ namespace SfCheck.Tests
                 @"LogNet: SAMS-PC C:\Users\sam\AppData\Local\FactoryGame connection refused",
                 @"LogNet: sam C:\Users\sam\Desktop timed out");
             RunOutcome run = Runner.Run(pc.Probes());
+            // The report keeps the newest twenty lines, so the oldest of these goes.
+            run.Context.LogLines.InsertRange(0, Enumerable.Range(1, 19).Select(i => "LogNet: old " + i));
             run.Fixes.Add("Removed 1 line for sf.gameserver.example from the hosts file.");
             var env = new ReportEnv
             {
@@ -62,6 +64,7 @@ namespace SfCheck.Tests
             Assert.Contains("Changes made by Fix:\r\n  Removed 1 line", text);
             Assert.Contains(@"  LogNet: <pc> %LOCALAPPDATA%\FactoryGame connection refused", text);
             Assert.Contains(@"  LogNet: <user> %USERPROFILE%\Desktop timed out", text);
+            Assert.DoesNotContain("old 1\r\n", text);
         }
 
         [Fact]
