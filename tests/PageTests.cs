@@ -36,6 +36,7 @@ namespace SfCheck.Tests
             // The clock stands still here, and every snapshot still gets a higher Seq.
             Assert.Equal(posts.Select(Seq).OrderBy(s => s).Distinct(), posts.Select(Seq));
             Assert.Contains("\"done\":true", posts.Last());
+            Assert.Contains("\"fixes\":[]", posts.Last());
             Assert.Contains("\"headline\":\"Everything checked looks fine.\"", posts.Last());
             Assert.Contains("\"report\":\"SfCheck 1.0.0 - ", posts.Last());
             Assert.False(result.UploadFailed);
