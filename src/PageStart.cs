@@ -27,7 +27,8 @@ namespace SfCheck
             if (req.Kind == StartKind.PageFix)
             {
                 // Only a PageFix request applies a fix, and the deadline is paused around it. A fix
-                // that throws is listed as failed, as in the window, so the page still gets its checks.
+                // that throws is listed as failed, as in the window, so the page still gets its
+                // checks.
                 pauseDeadline();
                 try { fixes.Add(fix(req.Fix)); }
                 catch (Exception ex) { fixes.Add("Failed: " + ex.Message); }

@@ -54,7 +54,8 @@ namespace SfCheck
             if (run.Context != null && run.Context.LogLines.Count > 0)
             {
                 sb.Append("\r\nGame log lines (newest last):\r\n");
-                // At most 20 log lines go into the report, the newest ones, however many the context holds.
+                // At most 20 log lines go into the report, the newest ones, however many the
+                // context holds.
                 foreach (string l in run.Context.LogLines.Skip(Math.Max(0, run.Context.LogLines.Count - 20)))
                 {
                     sb.Append("  ").Append(l).Append("\r\n");
